@@ -191,7 +191,6 @@ namespace BauzeitenplanMailOpener
                     Directory.CreateDirectory(pickupDirectory);
                 }
 
-                sc.UseDefaultCredentials = true;
                 sc.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
                 sc.PickupDirectoryLocation = pickupDirectory;
                 sc.Send(msg);
