@@ -18,6 +18,8 @@ namespace BauzeitenplanerScaleFactor
 
         static void Main(string[] args)
         {
+            SetPhantomJsCompatibility();
+
             // The invariant culture keeps the decimal separator a dot whatever the user's regional
             // settings, so a caller parsing the output sees "1.25" rather than "1,25".
             Console.Write(getScalingFactor().ToString("0.00", CultureInfo.InvariantCulture));
