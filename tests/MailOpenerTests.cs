@@ -8,13 +8,15 @@ using Xunit;
 
 namespace Bauzeitenplan.Tests
 {
-    public class MailOpenerTests
+    public class MailOpenerTests : IDisposable
     {
         const string Exe = "001_BauzeitenplanMailOpener/src/bin/Debug/net48/BauzeitenplanMailOpener.exe";
         const string Notice = "<span id=\"mailNotice\" style=\"color:red\">Bitte nicht antworten</span>";
 
         readonly string temp = MonoProcess.NewFolder();
         string Maildrop => Path.Combine(temp, "maildrop");
+
+        public void Dispose() => Directory.Delete(temp, true);
 
         // The README's start command: the mail-program and .eml-association stand-ins from stubs/.
         (int ExitCode, string Output) Run(params string[] args)

@@ -13,17 +13,16 @@ namespace Bauzeitenplan.Tests
         public void PrintsScalingFactorAndMarksPhantomJsDpiAware()
         {
             // A display of 1440 rows at 120 dpi, Windows' 125 % setting; -displayfd picks a free
-            // display number and writes it to standard output. -noreset: the program connects
-            // twice, and a server resetting after the first would drop the second.
+            // display number and writes it to standard output. -noreset: Mono's System.Drawing
+            // connects twice, and a server resetting after the first would drop the second.
             var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1920x1440x24 -dpi 120 -noreset")
             {
                 RedirectStandardOutput = true,
-                RedirectStandardError = true,
             });
+            string home = MonoProcess.NewFolder();
             try
             {
                 string display = ":" + xvfb.StandardOutput.ReadLine();
-                string home = MonoProcess.NewFolder();
 
                 var run = MonoProcess.Run(Exe, new string[0], new Dictionary<string, string> { ["DISPLAY"] = display, ["HOME"] = home });
 
@@ -36,6 +35,7 @@ namespace Bauzeitenplan.Tests
             {
                 xvfb.Kill();
                 xvfb.WaitForExit();
+                Directory.Delete(home, true);
             }
         }
     }
