@@ -141,8 +141,8 @@ namespace BauzeitenplanMailOpener
             SaveMailMessage(mail, messageFile);
 
             // The From line is removed after saving so the mail program opens the draft without a
-            // fixed sender. Only lines starting with "From:" are dropped; a folded continuation
-            // line of that header would stay.
+            // fixed sender. Only a header line starting with "From:" is dropped; a folded
+            // continuation line of that header would stay.
             RemoveSenderFromEml(messageFile);
 
             // Opens the file with the program registered for .eml. One draft window opens per
@@ -156,8 +156,10 @@ namespace BauzeitenplanMailOpener
             {
                 var lines = File.ReadAllLines(filePath);
                 List<string> newLines = new List<string>();
+                bool inHeader = true;
                 lines.ToList().ForEach(x => {
-                    if (!x.StartsWith("From:"))
+                    inHeader = inHeader && x.Length > 0;
+                    if (!(inHeader && x.StartsWith("From:")))
                     {
                         newLines.Add(x);
                     }

@@ -69,19 +69,22 @@ namespace BauzeitenplanerScaleFactor
                             case 144:
                                 return 1.5f;
                             default:
-                                return 1.0f;
+                                return (Int32)keyValue / 96.0f;
                         }
                     }
                 }
                 return 1.0f;
             }
             else {
-                IntPtr hdc = System.Drawing.Graphics.FromHwnd(IntPtr.Zero).GetHdc();
-                int logicalScreenHeight = GetDeviceCaps(hdc, (int)DeviceCap.VERTRES);
-                int physicalScreenHeight = GetDeviceCaps(hdc, (int)DeviceCap.DESKTOPVERTRES);
-                // Physical over logical height: 1440 desktop rows reported as 1152 logical rows
-                // gives 1440 / 1152 = 1.25.
-                return (float)physicalScreenHeight / (float)logicalScreenHeight;
+                using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero)) {
+                    IntPtr hdc = graphics.GetHdc();
+                    int logicalScreenHeight = GetDeviceCaps(hdc, (int)DeviceCap.VERTRES);
+                    int physicalScreenHeight = GetDeviceCaps(hdc, (int)DeviceCap.DESKTOPVERTRES);
+                    graphics.ReleaseHdc(hdc);
+                    // Physical over logical height: 1440 desktop rows reported as 1152 logical rows
+                    // gives 1440 / 1152 = 1.25.
+                    return (float)physicalScreenHeight / (float)logicalScreenHeight;
+                }
             }
         }
     }
