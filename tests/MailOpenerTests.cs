@@ -10,7 +10,7 @@ namespace Bauzeitenplan.Tests
 {
     public class MailOpenerTests : IDisposable
     {
-        const string Exe = "001_BauzeitenplanMailOpener/src/bin/Debug/net48/BauzeitenplanMailOpener.exe";
+        const string Exe = "BauzeitenplanMailOpener/bin/Debug/net48/BauzeitenplanMailOpener.exe";
         const string Notice = "<span id=\"mailNotice\" style=\"color:red\">Bitte nicht antworten</span>";
 
         readonly string temp = MonoProcess.NewFolder();

@@ -7,7 +7,7 @@ namespace Bauzeitenplan.Tests
 {
     public class ScaleFactorTests
     {
-        const string Exe = "002_BauzeitenplanerScaleFactor/src/bin/Debug/net48/BauzeitenplanerScaleFactor.exe";
+        const string Exe = "BauzeitenplanerScaleFactor/bin/Debug/net48/BauzeitenplanerScaleFactor.exe";
 
         [Fact]
         public void PrintsScalingFactorAndMarksPhantomJsDpiAware()
