@@ -29,7 +29,7 @@ namespace BauzeitenplanMailOpener
             }
 
             // Always pass the recipient first and the subject as second arg! (notice used to position on the body.(Blindfenster for the "notice"))
-            var recipients = args[0].Split(';').ToList().Where(x => IsValidMail(x)).ToList();
+            var recipients = args[0].Split(';').Where(x => IsValidMail(x)).ToList();
             var subject = HttpUtility.UrlDecode(args[1]);
             // The body is URL-decoded first, then HTML-decoded.
             var body = HttpUtility.HtmlDecode(HttpUtility.UrlDecode(args[2]));
@@ -69,16 +69,16 @@ namespace BauzeitenplanMailOpener
 
         private static void deleteOldFiles()
         {
-            DirectoryInfo yourPath = new DirectoryInfo(emlPath);
+            DirectoryInfo emlDirectory = new DirectoryInfo(emlPath);
 
             try 
             {
-                foreach (FileInfo file in yourPath.GetFiles())
+                foreach (FileInfo file in emlDirectory.GetFiles())
                 {
                     file.Delete();
                 }
 
-                foreach (DirectoryInfo subDirectory in yourPath.GetDirectories())
+                foreach (DirectoryInfo subDirectory in emlDirectory.GetDirectories())
                 {
                     subDirectory.Delete(true);
                 }
@@ -108,14 +108,11 @@ namespace BauzeitenplanMailOpener
 
         public static void SendMail(string recipient, string subject, string body, string attachmentFilename)
         {
-            SmtpClient smtp = new SmtpClient();
-
             MailMessage mail = new MailMessage();
 
             // MailMessage needs a sender for the pickup-directory send to succeed; the line is
             // stripped from the file afterwards.
-            var from = new MailAddress("info@prinolio.de");
-            mail.From = from;
+            mail.From = new MailAddress("info@prinolio.de");
             mail.Subject = subject;
             mail.IsBodyHtml = true;
             mail.Body = body;
@@ -130,12 +127,11 @@ namespace BauzeitenplanMailOpener
             }
 
 
-            string messageDirectory = Path.Combine(Path.GetTempPath(), "maildrop");
-            Directory.CreateDirectory(messageDirectory);
+            Directory.CreateDirectory(emlPath);
 
             // Timestamp to the millisecond plus a Guid keeps names unique when several recipients
             // are written in the same run.
-            string messageFile = Path.Combine(messageDirectory, "Notification_" + DateTime.Now.ToString("yyyy-MM-dd_HHmmssfff") + Guid.NewGuid().ToString() + ".eml");
+            string messageFile = Path.Combine(emlPath, "Notification_" + DateTime.Now.ToString("yyyy-MM-dd_HHmmssfff") + Guid.NewGuid().ToString() + ".eml");
 
 
             SaveMailMessage(mail, messageFile);
@@ -185,8 +181,7 @@ namespace BauzeitenplanMailOpener
             using (SmtpClient sc = new SmtpClient())
             {
                 Guid messageID = Guid.NewGuid();
-                var pickupDirectory = emlPath;
-                pickupDirectory = Path.Combine(pickupDirectory, messageID.ToString());
+                var pickupDirectory = Path.Combine(emlPath, messageID.ToString());
 
                 if (!Directory.Exists(pickupDirectory))
                 {
@@ -200,8 +195,8 @@ namespace BauzeitenplanMailOpener
                 // The pickup directory is unique per message (a new Guid folder), so after Send it
                 // holds exactly the one .eml written for this message; Single() throws if that
                 // ever fails.
-                using (var tmp = new FileStream(Directory.GetFiles(pickupDirectory).Single(), FileMode.Open))
-                    tmp.CopyTo(str);
+                using (var pickupFile = new FileStream(Directory.GetFiles(pickupDirectory).Single(), FileMode.Open))
+                    pickupFile.CopyTo(str);
 
                 try
                 {
