@@ -41,7 +41,7 @@ namespace BauzeitenplanerScaleFactor
 
                 Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\AppCompatFlags\\Layers", phantom_js_path, compatibilitySettings);
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }                                  
         }
@@ -83,7 +83,7 @@ namespace BauzeitenplanerScaleFactor
                     graphics.ReleaseHdc(hdc);
                     // Physical over logical height: 1440 desktop rows reported as 1152 logical rows
                     // gives 1440 / 1152 = 1.25.
-                    return (float)physicalScreenHeight / (float)logicalScreenHeight;
+                    return (float)physicalScreenHeight / logicalScreenHeight;
                 }
             }
         }
